@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Scheduler_MoveTableRegister
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            Console.WriteLine("Check Connection to DB");
+
+            DB db = new DB("localhost","db_admission","root","");
+            Boolean result = db.OpenConnectionMYSQL();
+            if (result == true)
+            {
+                Console.WriteLine("..."+db.message+"...");
+                Console.WriteLine("...Proses...");
+                db.moveTableRegister();
+                // The log is written only when the connection succeeded, so connection errors
+                // reach the console but never the file.
+                List<String> logScheduler = db.logScheduler;
+                processWriteLog(logScheduler);
+            }
+            else
+            {
+                Console.WriteLine("..."+db.message+"...");
+            }
+            Console.WriteLine("...Finish...");
+
+        }
+
+        private static void processWriteLog(List<String> logScheduler)
+        {
+            // Creating and appending both add the lines at the end, so each run adds its block to
+            // the same file.
+            string path = "logSchecduler.log";
+            if (!File.Exists(path))
+            {
+                // Create a file to write to.
+                using (StreamWriter sw = File.CreateText(path))
+                {
+                    for (int i = 0; i < logScheduler.Count; i++)
+                    {
+                        sw.WriteLine(logScheduler[i]);
+                    }
+                }
+            }
+            else
+            {
+                using (StreamWriter sw = File.AppendText(path))
+                {
+                    for (int i = 0; i < logScheduler.Count; i++)
+                    {
+                        sw.WriteLine(logScheduler[i]);
+                    }
+                }
+            }
+        }
+    }
+}
