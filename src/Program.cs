@@ -17,6 +17,7 @@ namespace Scheduler_MoveTableRegister
                 Console.WriteLine("..."+db.message+"...");
                 Console.WriteLine("...Proses...");
                 db.moveTableRegister();
+                db.connectionMYSQL.Close();
                 // The log is written only when the connection succeeded, so connection errors
                 // reach the console but never the file.
                 List<String> logScheduler = db.logScheduler;
