@@ -18,15 +18,14 @@ namespace Scheduler_MoveTableRegister
                 Console.WriteLine("...Proses...");
                 db.moveTableRegister();
                 db.connectionMYSQL.Close();
-                // The log is written only when the connection succeeded, so connection errors
-                // reach the console but never the file.
-                List<String> logScheduler = db.logScheduler;
-                processWriteLog(logScheduler);
             }
             else
             {
                 Console.WriteLine("..."+db.message+"...");
             }
+            // Written whether or not the connection succeeded, so connection errors reach the file too.
+            List<String> logScheduler = db.logScheduler;
+            processWriteLog(logScheduler);
             Console.WriteLine("...Finish...");
 
         }
