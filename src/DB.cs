@@ -211,6 +211,7 @@ namespace Scheduler_MoveTableRegister
             {
                 Console.WriteLine("Error: {0}", e.ToString());
                 logScheduler.Add("Error : " + e.ToString());
+                MySqlDataReader?.Close();
             }
             return longtime;
         }
