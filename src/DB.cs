@@ -154,11 +154,11 @@ namespace Scheduler_MoveTableRegister
         /// <summary>
         /// Copies the rows into register_deleted with today's date as DeletedAT, then deletes them
         /// from register. The insert must run first, or the rows are gone before they are copied.
-        /// The two statements are not in a transaction, so a failed delete leaves the rows in both
-        /// tables.
+        /// Both run in one transaction, so a failed delete leaves the rows in register alone.
         /// </summary>
         private void moveTableRegisterQuery(string id)
         {
+            MySqlTransaction transaction = connectionMYSQL.BeginTransaction();
             MySqlCommand cmd = new MySqlCommand();
             // The select a.* relies on register's columns matching the first seven listed columns
             // in this order.
@@ -174,6 +174,7 @@ namespace Scheduler_MoveTableRegister
             cmd.CommandText = query;
             cmd.Prepare();
             cmd.ExecuteNonQuery();
+            transaction.Commit();
         }
 
         private DateTime passHariLibur(DateTime date_add)
