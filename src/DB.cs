@@ -179,12 +179,13 @@ namespace Scheduler_MoveTableRegister
 
         private DateTime passHariLibur(DateTime date_add)
         {
-            // Saturday and Sunday both move forward two days, so Saturday lands on Monday but
-            // Sunday lands on Tuesday.
+            // Saturday moves forward two days and Sunday one, so both land on Monday.
             int passDays = 2;
             switch (date_add.DayOfWeek)
             {
                 case DayOfWeek.Sunday:
+                    date_add = date_add.AddDays(1);
+                    break;
                 case DayOfWeek.Saturday:
                     date_add = date_add.AddDays(passDays);
                     break;

@@ -147,14 +147,14 @@ namespace Scheduler_MoveTableRegister.Tests
         }
 
         [Fact]
-        public void WeekendDeadlinesAreMovedForwardTwoDays()
+        public void WeekendDeadlinesAreMovedToMonday()
         {
             MethodInfo passHariLibur = typeof(DB).GetMethod("passHariLibur", BindingFlags.NonPublic | BindingFlags.Instance);
             DB db = new DB("localhost", "db_admission", "root", "");
             Func<DateTime, DateTime> pass = date => (DateTime)passHariLibur.Invoke(db, new object[] { date });
 
             Assert.Equal(new DateTime(2026, 12, 14), pass(new DateTime(2026, 12, 12)));
-            Assert.Equal(new DateTime(2026, 12, 15), pass(new DateTime(2026, 12, 13)));
+            Assert.Equal(new DateTime(2026, 12, 14), pass(new DateTime(2026, 12, 13)));
             Assert.Equal(new DateTime(2026, 12, 16), pass(new DateTime(2026, 12, 16)));
         }
     }
