@@ -11,8 +11,7 @@ namespace Scheduler_MoveTableRegister
             Console.WriteLine("Check Connection to DB");
 
             DB db = new DB("localhost","db_admission","root","");
-            Boolean result = db.OpenConnectionMYSQL();
-            if (result == true)
+            if (db.OpenConnectionMYSQL())
             {
                 Console.WriteLine("..."+db.message+"...");
                 Console.WriteLine("...Proses...");
@@ -24,8 +23,7 @@ namespace Scheduler_MoveTableRegister
                 Console.WriteLine("..."+db.message+"...");
             }
             // Written whether or not the connection succeeded, so connection errors reach the file too.
-            List<String> logScheduler = db.logScheduler;
-            processWriteLog(logScheduler);
+            processWriteLog(db.logScheduler);
             Console.WriteLine("...Finish...");
 
         }
