@@ -84,7 +84,7 @@ namespace Scheduler_MoveTableRegister
         private void prosesMoveTableRegister(int longtime)
         {
             MySqlDataReader MySqlDataReader = null;
-            List<int> listidtoMoved = new List<int>(); ;
+            List<int> listidtoMoved = new List<int>();
             String id = "";
             DateTime date_add_int;
             DateTime now = DateTime.Now;
@@ -97,12 +97,10 @@ namespace Scheduler_MoveTableRegister
                 {
                     date_add_int = MySqlDataReader.GetDateTime("date_add");
                     date_add_int = passHariLibur(date_add_int);
-                    TimeSpan days;
                     // TimeSpan.Days truncates toward zero, so a row is picked only once the
                     // deadline is at least a full day past; 23 hours overdue still gives 0.
-                    days = date_add_int.Subtract(now);
-                    int jum_reg = days.Days;
-                    if (jum_reg < 0)
+                    TimeSpan days = date_add_int.Subtract(now);
+                    if (days.Days < 0)
                     {
                         listidtoMoved.Add(MySqlDataReader.GetInt32("ID"));
                     }
