@@ -86,7 +86,7 @@ namespace Scheduler_MoveTableRegister
             MySqlDataReader MySqlDataReader = null;
             List<int> listidtoMoved = new List<int>();
             String id = "";
-            DateTime date_add_int;
+            DateTime deadline;
             DateTime now = DateTime.Now;
             try
             {
@@ -95,11 +95,11 @@ namespace Scheduler_MoveTableRegister
                 MySqlDataReader = cmd.ExecuteReader();
                 while (MySqlDataReader.Read())
                 {
-                    date_add_int = MySqlDataReader.GetDateTime("date_add");
-                    date_add_int = passHariLibur(date_add_int);
+                    deadline = MySqlDataReader.GetDateTime("date_add");
+                    deadline = passHariLibur(deadline);
                     // TimeSpan.Days truncates toward zero, so a row is picked only once the
                     // deadline is at least a full day past; 23 hours overdue still gives 0.
-                    TimeSpan days = date_add_int.Subtract(now);
+                    TimeSpan days = deadline.Subtract(now);
                     if (days.Days < 0)
                     {
                         listidtoMoved.Add(MySqlDataReader.GetInt32("ID"));
